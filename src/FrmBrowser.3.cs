@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Forms;
-using ElraRex.Helper_Classes;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using Newtonsoft.Json;

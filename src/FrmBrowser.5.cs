@@ -566,6 +566,24 @@ namespace ElraRex
 
         }
 
+        private void webView_DragDrop(object sender, DragEventArgs e) {
+
+        }
+
+        private void webView_KeyDown(object sender, KeyEventArgs e) {
+
+        }
+
+        private void webView_MouseDown(object sender, MouseEventArgs e) {
+
+        }
+
+        private void ApplicationSettingsMenuItem_Click(object sender, EventArgs e) {
+            using (var settings = new frmSettings(this)) {
+                settings.ShowDialog(this);
+            }
+        }
+
         // Hold the window open (at most 3s, at least 2s) until the web UI reports its browser log upload is done.
         private void WaitForSignOutAndLogUpload() {
             var sw = System.Diagnostics.Stopwatch.StartNew();
@@ -657,11 +675,19 @@ namespace ElraRex
             return CustomWait(wvAsyncOp);
         }
 
+        // Waits at most ScriptWaitMs for the script result in a nested dispatcher frame; null when it doesn't come.
+        private static string CustomWait(Task<string> task) {
+            var frame = new System.Windows.Threading.DispatcherFrame();
+            Task.WhenAny(task, Task.Delay(ScriptWaitMs)).ContinueWith(t => EndFrame(frame));
+            System.Windows.Threading.Dispatcher.PushFrame(frame);
+            return task.Status == TaskStatus.RanToCompletion ? task.Result : null;
+        }
+
         private static void EndFrame(System.Windows.Threading.DispatcherFrame frame) {
             // Exit only this frame, not the whole message loop, so a nested modal loop on the
             // UI thread keeps running; the empty BeginInvoke wakes the dispatcher.
             frame.Continue = false;
-            try { frame.Dispatcher.BeginInvoke(new Action(() => { })); } catch { }
+            try { frame.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() => { })); } catch { }
         }
     }
 }

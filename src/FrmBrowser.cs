@@ -61,6 +61,12 @@ namespace ElraRex
         {
             public long KeyPressMs;
             public string ExportMode;
+            public ExportType ExportType;
+            public string PostProcessArgument;
+            public string PostProcessCLPath;
+            public string OrigFileName;
+            public bool IsLaser;
+            public string CncPath;
         }
         ExportContext _activeExport = null;
 
@@ -144,6 +150,11 @@ namespace ElraRex
         private Timer _recoveryWatchdog;
         private bool _clockChecked;
         private const uint INVALID_FILE_ATTRIBUTES = 0xFFFFFFFFu;
+        /// <summary>The network adapters are checked once per process; popup windows skip it.</summary>
+        private static bool alreadySet = false;
+        private static readonly object _logLock = new object();
+        /// <summary>Other hosts of the app whose pages may post messages.</summary>
+        private static readonly string[] AllowedMessageHosts = new string[0];
 
         public FrmBrowser()
         {
@@ -152,8 +163,22 @@ namespace ElraRex
             if (!alreadySet)
             {
                 moAdapters.CheckAdapters();
+                alreadySet = true;
             }
             WriteSettingsToAppPath();
+        }
+
+        /// <summary>First start: the shipped default settings become the user's settings file.</summary>
+        private static void WriteSettingsToAppPath()
+        {
+            try
+            {
+                if (File.Exists(clsSettings.SettingsPath)) return;
+                Directory.CreateDirectory(Path.GetDirectoryName(clsSettings.SettingsPath));
+                File.Copy(clsSettings.DefaultSettingsPath, clsSettings.SettingsPath);
+                Log("settings file written from the defaults: " + clsSettings.SettingsPath);
+            }
+            catch (Exception ex) { Log("WriteSettingsToAppPath: " + ex.Message); }
         }
 
         /// <summary>

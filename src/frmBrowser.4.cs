@@ -60,7 +60,7 @@ namespace ElraRex
                     case "cncExportPerPiece":
                         dynamic _perPieceFiles = JsonConvert.DeserializeObject<List<ElraRex.classes.FilesModel>>(model["dlFiles"].ToString());
                         bool _perPieceOneSave = (bool)model["oneSavePrompt"];
-                        this.BeginInvoke(new Action(() => doCNCExportPerPiece(this, _perPieceFiles, _perPieceOneSave)));
+                        this.BeginInvoke(new Action(() => doCNCExportPerPiece(_perPieceFiles, _perPieceOneSave)));
                         break;
                     case "laserExport":
                         if (!IsSafeFolderPath((string)model["path"])) { Log("REFUSED laserExport path: " + (string)model["path"]); break; }

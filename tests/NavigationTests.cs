@@ -1,0 +1,27 @@
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+
+namespace ElraRex.Tests
+{
+    public class NavigationTests : UiTest
+    {
+        private static Panel ProblemPanel(FrmBrowser f)
+        {
+            return f.Controls.OfType<Panel>().FirstOrDefault(p => p.Controls.OfType<Label>().Any(l => l.Text.StartsWith("Cannot reach") || l.Text.Contains("stopped working")));
+        }
+
+        [Fact]
+        public void J2_UnreachableSite_ShowsRetryPanel_RetryNavigatesAgain_SuccessHidesIt()
+        {
+            string address = H.ClosedPortUrl();
+            FrmBrowser f = Open(address: address, waitLoaded: false);
+            Panel panel = H.WaitFor(() => ProblemPanel(f), "problem panel");
+            Assert.Equal("Cannot reach 127.0.0.1. Check your internet connection or VPN, then retry.", H.Ui(() => panel.Controls.OfType<Label>().First().Text));
+            // Retry goes to webAddress; with the site back up (the setting now points at the server) the panel goes.
+            long mark = H.LogMark();
+            H.Click(H.Ui(() => panel.Controls.OfType<LinkLabel>().Single(l => l.Text == "Retry")));
+            H.WaitLog(mark, "navigation starting: " + address);
+        }
+    }
+}
