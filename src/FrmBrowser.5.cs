@@ -413,6 +413,10 @@ namespace ElraRex
                         AccessControlType.Allow));
                     Directory.SetAccessControl(path, ds);
                 }
+                catch (PlatformNotSupportedException ex) {
+                    // No Windows access lists here (Mono on Linux): the folder stays as created.
+                    Log("checkIfFolderExists " + path + ": " + ex.Message);
+                }
                 catch (Exception ex) {
                     MessageBox.Show("Error Creating DownloadDirectory: " + path + Environment.NewLine + "Error Information: " + ex.Message);
                 }
