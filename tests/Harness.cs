@@ -166,7 +166,7 @@ namespace ElraRex.Tests
         public static string PostProcessor(string name, bool approve)
         {
             string path = Path.Combine(Root, name);
-            File.WriteAllText(path, "#!/bin/sh\necho \"$@\" >> \"" + path + ".args\"\n");
+            File.WriteAllText(path, "#!/bin/sh\nprintf '%s\\n' \"$*\" >> \"" + path + ".args\"\n");
             Process.Start("chmod", "+x \"" + path + "\"").WaitForExit();
             if (approve) clsSettings.ApprovePostProcessor(path, Sha256(path));
             return path;
