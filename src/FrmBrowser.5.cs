@@ -277,7 +277,7 @@ namespace ElraRex
                         }
                     }
                     if (oneSavePrompt && fileIndex > 0 || !TempUseSaveAs) {
-                        fileName = exportPath + currFileName;
+                        fileName = Path.Combine(exportPath, currFileName);
                         if (DLFiles[fileIndex].useBaseName && !string.IsNullOrEmpty(_saveAsBaseName)) {
                             fileName = exportPath + _saveAsBaseName + currExtension;
                         }
