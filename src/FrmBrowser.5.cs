@@ -255,8 +255,7 @@ namespace ElraRex
                                 if (currActiveExportType == ExportType.cncExport) {
                                     FixGCodeFilePathOnSaveas(fileName, gsTempFile, ref changedPath);
                                     var changedPathPostProcessArgument = Path.GetDirectoryName(System.Text.RegularExpressions.Regex.Match(postProcessArgument, "\"([^\"]+)\"").Groups[1].Value);
-                                    exportPath = changedPathPostProcessArgument;
-                                    FixPostProcessArgumentOnSaveAs(exportPath, changedPath, origFileName, changedFileName, ref changedPathPostProcessArgument);
+                                    FixPostProcessArgumentOnSaveAs(changedPathPostProcessArgument, changedPath, origFileName, changedFileName, ref changedPathPostProcessArgument);
                                     if (!String.IsNullOrEmpty(postProcessCLPath) && !String.IsNullOrEmpty(postProcessArgument)) {
                                         TryStartPostProcess(postProcessCLPath, changedPathPostProcessArgument);
                                         changedPath = "";
