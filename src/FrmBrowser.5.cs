@@ -27,6 +27,7 @@ namespace ElraRex
                 postProcessArgument = postProcessArgument.Replace(@"\\", @"\");
                 changedPathPostProcessArgument = postProcessArgument.Replace(exportPath, newPath);
             }
+            else changedPathPostProcessArgument = postProcessArgument;
         }
 
         private static object GetMyObject(object myObject)
