@@ -24,10 +24,9 @@ namespace ElraRex
                 origFileName = newFileName;
             }
             if (exportPath != newPath) {
-                postProcessArgument = postProcessArgument.Replace(@"\\", @"\");
-                changedPathPostProcessArgument = postProcessArgument.Replace(exportPath, newPath);
+                postProcessArgument = postProcessArgument.Replace(@"\\", @"\").Replace(exportPath, newPath);
             }
-            else changedPathPostProcessArgument = postProcessArgument;
+            changedPathPostProcessArgument = postProcessArgument;
         }
 
         private static object GetMyObject(object myObject)

@@ -60,9 +60,9 @@ namespace ElraRex.Tests
             Assert.StartsWith("mine.txt saved in ", H.Answer(DialogResult.OK, "saved in"));
             H.WaitPosted(f, "hasLaserExport");
             Assert.Equal(new[] { "mine.nc", "mine.txt", "part2.nc" }, Directory.GetFiles(chosen).Select(Path.GetFileName).OrderBy(n => n));
-            // The first piece's argument gets the chosen folder (on Windows "chosen\\mine.nc"); each piece's name is swapped in.
+            // Each piece's argument gets the chosen folder (on Windows "chosen\\mine.nc") and its own name.
             WaitArgument(pp, chosen + "\\/mine.nc");
-            WaitArgument(pp, "/part2.nc");
+            WaitArgument(pp, chosen + "\\/part2.nc");
             Assert.Contains("sb-CncSaveAsFileName:mine.nc", H.Posted(f));
             Assert.Single(H.Posted(f), m => m == "hasLaserExport");
         }
