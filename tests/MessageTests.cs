@@ -115,7 +115,7 @@ namespace ElraRex.Tests
             FrmBrowser f = Open();
             H.Send(f, new { type = "sessionExpiring", minutes = 5 });
             // No tray shows under Xvfb; Mono's balloon is a window of its own, which is what is checked.
-            H.WaitFor(() => Application.OpenForms.Cast<Form>().Any(o => o.GetType().Name == "BalloonWindow"
+            H.WaitFor(() => Application.OpenForms.Cast<Form>().Any(o => o.GetType().Name == "BalloonWindow" && o.Visible
                 && o.Text == "Your CalvaRix session expires in 5 minutes - save your work."), "session balloon");
         }
 
