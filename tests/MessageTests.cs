@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using ElraRex.classes;
-using Microsoft.Web.WebView2.Core;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
