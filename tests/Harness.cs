@@ -27,6 +27,7 @@ namespace ElraRex.Tests
         /// <summary>After the last test the program's windows go and its message loop ends, so the run can exit.</summary>
         public void Dispose()
         {
+            H.WaitFor(() => !Application.OpenForms.Cast<Form>().Any(o => o.Modal), "dialogs closed");
             H.Ui(() =>
             {
                 foreach (Form o in Application.OpenForms.Cast<Form>().ToList()) o.Dispose();
@@ -59,6 +60,8 @@ namespace ElraRex.Tests
                 Thread.Sleep(100);
                 Main = Application.OpenForms.OfType<FrmBrowser>().FirstOrDefault(f => f.IsHandleCreated);
             }
+            // The start reads its settings and navigates before a test changes them.
+            while (Main != null && Main.webView.CoreWebView2 == null && sw.ElapsedMilliseconds < 30000) Thread.Sleep(100);
         }
 
         public static T Ui<T>(Func<T> f) => (T)Main.Invoke(f);

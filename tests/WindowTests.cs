@@ -114,7 +114,7 @@ namespace ElraRex.Tests
             FrmBrowser f = Open();
             H.Send(f, new { type = "showRelatedFileBrowser", relatedFileString = "\"BlobRelatedFiles\":{\"LoopPaths\":[{\"Path\":" });
             Assert.StartsWith("CalvaRix could not read this job's related files.", H.Answer(DialogResult.OK, "could not read"));
-            Form d = H.WaitFor(() => Application.OpenForms.OfType<frmRelatedFiles>().FirstOrDefault(o => o.Visible), "related files dialog");
+            Form d = H.WaitFor(() => Application.OpenForms.OfType<frmRelatedFiles>().FirstOrDefault(o => o.Visible && Find<ListBox>(o, "lstFolders").Items.Count > 0), "related files dialog");
             Assert.Equal("[Unspecified]", Items(d, "lstFolders"));
             Assert.Equal("", Items(d, "lstFiles"));
             Press(d, "btnClose");
