@@ -34,9 +34,10 @@ namespace ElraRex.classes
             LastCheckTime = DateTime.Now;
             try
             {
-                if (!IsVelopackInstall || string.IsNullOrEmpty(clsSettings.UpdateUrl))
+                bool installed = IsVelopackInstall;
+                if (!installed || string.IsNullOrEmpty(clsSettings.UpdateUrl))
                 {
-                    LastCheckResult = IsVelopackInstall ? "no updateUrl set, no update check" : "not a Velopack install, no update check";
+                    LastCheckResult = installed ? "no updateUrl set, no update check" : "not a Velopack install, no update check";
                     FrmBrowser.Log("updater: " + LastCheckResult);
                     return false;
                 }
