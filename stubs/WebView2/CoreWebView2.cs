@@ -164,17 +164,19 @@ namespace Microsoft.Web.WebView2.Core
 
         public void PostWebMessageAsString(string webMessageAsString)
         {
-            lock (PostedMessages)
-            {
-                PostedMessages.Add(webMessageAsString);
-            }
+            Keep(webMessageAsString);
         }
 
         public void PostWebMessageAsJson(string webMessageAsJson)
         {
+            Keep(webMessageAsJson);
+        }
+
+        private void Keep(string message)
+        {
             lock (PostedMessages)
             {
-                PostedMessages.Add(webMessageAsJson);
+                PostedMessages.Add(message);
             }
         }
 
