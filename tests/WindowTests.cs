@@ -22,7 +22,13 @@ namespace ElraRex.Tests
         private static Form ShowRelatedFiles(FrmBrowser f, string relatedFileString)
         {
             H.Send(f, new { type = "showRelatedFileBrowser", relatedFileString });
-            return H.WaitFor(() => Application.OpenForms.OfType<frmRelatedFiles>().FirstOrDefault(o => o.Visible), "related files dialog");
+            return RelatedFilesDialog();
+        }
+
+        /// <summary>The related files dialog once its Load has filled the rows.</summary>
+        private static Form RelatedFilesDialog()
+        {
+            return H.WaitFor(() => Application.OpenForms.OfType<frmRelatedFiles>().FirstOrDefault(o => o.Visible && Find<ListBox>(o, "lstFolders").Items.Count > 0), "related files dialog");
         }
 
         private static string PanelText(FrmBrowser f) => f.Controls.OfType<Panel>().SelectMany(p => p.Controls.OfType<Label>()).Select(l => l.Text).FirstOrDefault();
@@ -114,7 +120,7 @@ namespace ElraRex.Tests
             FrmBrowser f = Open();
             H.Send(f, new { type = "showRelatedFileBrowser", relatedFileString = "\"BlobRelatedFiles\":{\"LoopPaths\":[{\"Path\":" });
             Assert.StartsWith("CalvaRix could not read this job's related files.", H.Answer(DialogResult.OK, "could not read"));
-            Form d = H.WaitFor(() => Application.OpenForms.OfType<frmRelatedFiles>().FirstOrDefault(o => o.Visible && Find<ListBox>(o, "lstFolders").Items.Count > 0), "related files dialog");
+            Form d = RelatedFilesDialog();
             Assert.Equal("[Unspecified]", Items(d, "lstFolders"));
             Assert.Equal("", Items(d, "lstFiles"));
             Press(d, "btnClose");
