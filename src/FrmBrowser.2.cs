@@ -755,8 +755,14 @@ namespace ElraRex
                         }
                         if (bTestCon)
                         {
+                            // This completion takes both lists for itself before its first await, so a
+                            // download that starts or completes meanwhile neither changes them nor
+                            // runs their entries again; the next export starts empty.
+                            List<string> names = newelExportFileNameList, arguments = postProcessArgumentList;
+                            newelExportFileNameList = new List<string>() { };
+                            postProcessArgumentList = new List<string>() { };
                             int iCount = 0;
-                            foreach (string element in newelExportFileNameList)
+                            foreach (string element in names)
                             {
                                 iCount += 1;
                                 if (iCount == 1)
@@ -765,13 +771,13 @@ namespace ElraRex
                                     PostCNCSaveAsFileName(fileName);
                                 }
                                 await Task.Delay(TimeSpan.FromSeconds(0.8));
-                                if (postProcessArgumentList.Count != 0)
+                                if (arguments.Count != 0)
                                 {
                                     // Each queued argument is used once, in order, with the export
                                     // name swapped for this piece's name and doubled backslashes
                                     // collapsed.
-                                    string stempArg = postProcessArgumentList[0].Replace(fileName, element).Replace("\\\\", "\\");
-                                    postProcessArgumentList.RemoveAt(0);
+                                    string stempArg = arguments[0].Replace(fileName, element).Replace("\\\\", "\\");
+                                    arguments.RemoveAt(0);
 
                                     // The allow check runs again for each piece, just before that
                                     // piece's start.
@@ -784,10 +790,6 @@ namespace ElraRex
                                     }
                                 }
                             }
-                            // Both lists are cleared after one pass so the next export starts
-                            // empty.
-                            newelExportFileNameList = new List<string>() { };
-                            postProcessArgumentList = new List<string>() { };
                         }
                     }
                     catch (Exception ex)

@@ -23,8 +23,9 @@ namespace ElraRex
                 postProcessArgument = postProcessArgument.Replace(oldFileName, newFileName);
                 origFileName = newFileName;
             }
+            postProcessArgument = postProcessArgument.Replace(@"\\", @"\");
             if (exportPath != newPath) {
-                postProcessArgument = postProcessArgument.Replace(@"\\", @"\").Replace(exportPath, newPath);
+                postProcessArgument = postProcessArgument.Replace(exportPath, newPath);
             }
             changedPathPostProcessArgument = postProcessArgument;
         }
@@ -151,9 +152,6 @@ namespace ElraRex
                 }
                 else {
                     SetDefaultDownloadFolder(exPath, "doCNCExportPerPiece");
-                }
-                if (!String.IsNullOrEmpty(postProcessCLPath) && !String.IsNullOrEmpty(postProcessArgument) && !clsSettings.bUseSaveAs) {
-                    postProcessArgumentList.Add(postProcessArgument.ToString());
                 }
             }
             // hasLaserExport is posted once from Finalize after the batch, not per piece.

@@ -144,6 +144,7 @@ namespace ElraRex
         private const int LogUploadBytes = 65536;
         private volatile bool _browserLogAcked;
         private Panel _problemPanel;
+        private bool _problemFromNavigation;
         private bool _recoveredOnce;
         private const int RecoveryWatchdogMs = 2000;
         private const int RefreshWatchdogMs = 5000;
@@ -495,6 +496,7 @@ namespace ElraRex
 
         private void HideProblemPanel()
         {
+            _problemFromNavigation = false;
             if (_problemPanel == null) return;
             this.Controls.Remove(_problemPanel);
             _problemPanel.Dispose();
@@ -563,7 +565,8 @@ namespace ElraRex
             {
                 if (e.IsSuccess)
                 {
-                    if (_problemPanel != null) HideProblemPanel();
+                    // Only a panel that a failed navigation raised; the restart notice stays until Dismiss.
+                    if (_problemFromNavigation) HideProblemPanel();
                     return;
                 }
                 string ourHost = "";
@@ -615,6 +618,7 @@ namespace ElraRex
                         // be a deep or third-party link.
                         if (webView.CoreWebView2 != null) webView.CoreWebView2.Navigate(clsSettings.sWebAddress);
                     });
+                    _problemFromNavigation = true;
                 }
             }
             catch (Exception ex) { Log("NavigationHealth: " + ex.Message); }

@@ -99,7 +99,7 @@ namespace ElraRex
                         string minStr = "";
                         try { minStr = Convert.ToString(model["minutes"]); } catch { }
                         ShowToast("CalvaRix session",
-                            "Your CalvaRix session expires" + (minStr != "" ? " in " + minStr + " minutes" : " soon") + " - save your work.",
+                            "Your CalvaRix session expires" + (!string.IsNullOrEmpty(minStr) ? " in " + minStr + " minutes" : " soon") + " - save your work.",
                             ToolTipIcon.Warning);
                         break;
                     case "getCredentials":

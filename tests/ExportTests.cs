@@ -82,10 +82,17 @@ namespace ElraRex.Tests
             // The export names part.nc; the page downloads the piece part_A.nc, whose name is taken.
             H.Send(f, new { type = "cncExport", text = "Cnc6", path = "", fileName = "part.nc", postProcessCLPath = pp, postProcessArgument = "-in part.nc -x" });
             H.Ui(() => H.Core(f).PageStartDownload(H.Web.File("part_A.nc", "G0 X6")));
-            Assert.Equal("-in part_A.nc -x", H.Args(pp, 1).Single());
+            Assert.Equal("-in part_A (1).nc -x", H.Args(pp, 1).Single());
             Assert.Equal("G0 X6", File.ReadAllText(Path.Combine(Folder("Cnc6"), "part_A (1).nc")));
             Assert.Equal("taken", File.ReadAllText(Path.Combine(Folder("Cnc6"), "part_A.nc")));
             Assert.Contains("sb-CncSaveAsFileName:part.nc", H.Posted(f));
+            // Two downloads in one go: each file is post-processed once, under its own name.
+            H.Send(f, new { type = "cncExport", text = "Cnc6", path = "", fileName = "multi.nc", postProcessCLPath = pp, postProcessArgument = "-in multi.nc" });
+            H.Ui(() => { H.Core(f).PageStartDownload(H.Web.File("multi_1.nc", "G0")); H.Core(f).PageStartDownload(H.Web.File("multi_2.nc", "G0")); });
+            H.Args(pp, 3);
+            Thread.Sleep(2000);
+            Assert.Equal(new[] { "-in part_A (1).nc -x", "-in multi_1.nc", "-in multi_2.nc" }, File.ReadAllLines(pp + ".args"));
+            Assert.Single(H.Posted(f), m => m == "sb-CncSaveAsFileName:multi.nc");
         }
 
         [Fact]
@@ -107,6 +114,12 @@ namespace ElraRex.Tests
             Assert.Contains("hasLaserExport", posted);
             JObject folder = JObject.Parse(posted.Single(m => m.Contains("\"type\":\"cncExport\"")));
             Assert.Equal(chosen, Unix((string)folder["message"]));
+            // Saved into the export folder itself: the argument's doubled backslashes are still collapsed.
+            string same = Path.Combine(H.Downloads, "Cnc7u");
+            H.Send(f, new { type = "cncExport", text = "Cnc7u", path = same + "\\", fileName = "job.nc", postProcessCLPath = pp,
+                postProcessArgument = "-in '" + same + "\\\\job.nc'" });
+            H.Ui(() => H.Core(f).PageStartDownload(H.Web.File("again.nc", "G0")));
+            Assert.Equal("-in " + same + "\\again.nc", H.Args(pp, 2)[1]);
         }
 
         [Fact]

@@ -43,6 +43,8 @@ namespace ElraRex.Tests
         public static readonly string Downloads = Path.Combine(Home, "Downloads");
         public static readonly Server Web;
         public static readonly FrmBrowser Main;
+        /// <summary>The log as the start left it, before any test.</summary>
+        public static readonly string StartLog;
 
         static H()
         {
@@ -62,6 +64,7 @@ namespace ElraRex.Tests
             }
             // The start reads its settings and navigates before a test changes them.
             while (Main != null && Main.webView.CoreWebView2 == null && sw.ElapsedMilliseconds < 30000) Thread.Sleep(100);
+            StartLog = File.ReadAllText(FrmBrowser.LogPath);
         }
 
         public static T Ui<T>(Func<T> f) => (T)Main.Invoke(f);

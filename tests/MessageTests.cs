@@ -114,8 +114,13 @@ namespace ElraRex.Tests
             FrmBrowser f = Open();
             H.Send(f, new { type = "sessionExpiring", minutes = 5 });
             // No tray shows under Xvfb; Mono's balloon is a window of its own, which is what is checked.
-            H.WaitFor(() => Application.OpenForms.Cast<Form>().Any(o => o.GetType().Name == "BalloonWindow" && o.Visible
+            Form balloon = H.WaitFor(() => Application.OpenForms.Cast<Form>().FirstOrDefault(o => o.GetType().Name == "BalloonWindow" && o.Visible
                 && o.Text == "Your CalvaRix session expires in 5 minutes - save your work."), "session balloon");
+            // Without minutes, once the first balloon is closed as its user does (Mono's tray shows one at a time).
+            H.Ui(() => balloon.GetType().GetMethod("Close", Type.EmptyTypes).Invoke(balloon, null));
+            H.Send(f, new { type = "sessionExpiring" });
+            H.WaitFor(() => Application.OpenForms.Cast<Form>().Any(o => o.GetType().Name == "BalloonWindow" && o.Visible
+                && o.Text == "Your CalvaRix session expires soon - save your work."), "balloon without minutes");
         }
 
         [Fact]
@@ -147,7 +152,6 @@ namespace ElraRex.Tests
             FrmBrowser f = Open();
             string dir = Path.GetDirectoryName(FrmBrowser.LogPath);
             string Read(string name) => File.Exists(Path.Combine(dir, name)) ? File.ReadAllText(Path.Combine(dir, name)) : "";
-            string earlier = Read("log.2.txt") + Read("log.1.txt") + Read("log.txt");
             for (int round = 0; round < 3; round++)
             {
                 File.WriteAllText(FrmBrowser.LogPath, "round " + round + new string('.', 2 * 1024 * 1024) + "\n");
@@ -156,7 +160,6 @@ namespace ElraRex.Tests
                 Assert.InRange(new FileInfo(FrmBrowser.LogPath).Length, 1, 4096);
             }
             Assert.StartsWith("round 1", Read("log.2.txt"));
-            File.WriteAllText(Path.Combine(dir, "log.2.txt"), earlier); // other tests read the start's lines
 
             File.AppendAllText(FrmBrowser.LogPath, string.Concat(Enumerable.Repeat(new string('y', 99) + "\n", 1000)));
             H.Send(f, new { type = "signingout" });

@@ -33,8 +33,8 @@ namespace ElraRex.Tests
             string folder = Path.Combine(H.Downloads, "Job9");
             Assert.Equal("G0 part1.nc", File.ReadAllText(Path.Combine(folder, "part1.nc")).Trim());
             Assert.Equal("G0 part2.nc", File.ReadAllText(Path.Combine(folder, "part2.nc")).Trim());
-            WaitArgument(pp, "X:\\Jobs\\part1.nc");
-            WaitArgument(pp, "X:\\Jobs\\part2.nc");
+            // Each piece's run and no other.
+            Assert.Equal(new[] { "X:\\Jobs\\part1.nc", "X:\\Jobs\\part2.nc" }, H.Args(pp, 2));
             Assert.Single(H.Posted(f), m => m == "hasLaserExport");
         }
 

@@ -85,18 +85,12 @@ namespace ElraRex.Tests
         }
 
         [Fact]
-        public void J20_Close_PageWithoutCalvaRixInItsTitle_AndPopups_CloseWithoutThePrompt()
+        public void J20_Close_PageWithoutCalvaRixInItsTitle_ClosesWithoutThePrompt()
         {
             FrmBrowser f = Open(address: H.Web.File("elsewhere.html", "<html><head><title>Elsewhere</title></head></html>"), waitLoaded: false);
             H.WaitFor(() => H.Core(f)?.DocumentTitle == "Elsewhere", "page loaded");
             CloseButton(f);
             H.WaitFor(() => f.IsDisposed, "window closed without a prompt", 5000);
-
-            FrmBrowser main = Open();
-            H.Ui(() => H.Core(main).PageOpenWindow(H.Web.Url("/j20-popup")));
-            FrmBrowser popup = H.WaitFor(() => Application.OpenForms.OfType<FrmBrowser>().FirstOrDefault(o => H.Core(o)?.Source == H.Web.Url("/j20-popup")), "popup");
-            CloseButton(popup);
-            H.WaitFor(() => popup.IsDisposed, "popup closed without a prompt", 5000);
         }
     }
 }

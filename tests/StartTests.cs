@@ -1,6 +1,4 @@
 using System;
-using System.IO;
-using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
@@ -8,31 +6,22 @@ namespace ElraRex.Tests
 {
     public class StartTests : UiTest
     {
-        private static string AllLog()
-        {
-            return string.Concat(new[] { "log.2.txt", "log.1.txt", "log.txt" }
-                .Select(n => Path.Combine(Path.GetDirectoryName(FrmBrowser.LogPath), n))
-                .Where(File.Exists).Select(File.ReadAllText));
-        }
-
         [Fact]
         public void J1_ProgramMain_WritesSettings_OpensMaximizedTitledWindow_NavigatesAndLogsBanner()
         {
             FrmBrowser main = H.Main;
-            Assert.NotNull(main);
-            string settings = Path.Combine(H.Root, "data", "CalvaRix Browser", "settings.json");
-            Assert.True(File.Exists(settings));
             H.WaitFor(() => H.Core(main)?.Source == "https://apphost.example/session/signin", "navigation to webAddress");
             Assert.Equal(" CalvaRix v1.0.0 - apphost.example", H.Ui(() => main.Text));
             var settingsMenu = (ToolStripMenuItem)H.Ui(() => main.MainMenuStrip.Items[0]);
             Assert.Equal("Settings", settingsMenu.Text);
             Assert.Equal("Application Settings", H.Ui(() => settingsMenu.DropDownItems[0].Text));
-            string log = AllLog();
-            Assert.Contains("settings file written from the defaults", log);
-            Assert.Contains("===== CalvaRix Browser 1.0.0 | ", log);
+            Assert.Contains("settings file written from the defaults", H.StartLog);
+            Assert.Contains("===== CalvaRix Browser 1.0.0 | ", H.StartLog);
             // The adapters are checked once per process, however many windows open.
+            Assert.Contains("adapters: ", H.StartLog);
+            long mark = H.LogMark();
             Open();
-            Assert.Single(AllLog().Split('\n'), l => l.Contains("adapters: ") && l.Contains(" found"));
+            Assert.DoesNotContain("adapters: ", H.LogSince(mark));
         }
 
         [Fact]

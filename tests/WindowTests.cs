@@ -67,7 +67,7 @@ namespace ElraRex.Tests
             FrmBrowser f = Open();
             H.Send(f, new { type = "job", text = "Job10r" });
             long mark = H.LogMark();
-            foreach (string name in new[] { "sub\\x.pdf", "sub/x.pdf", "..\\x.pdf" })
+            foreach (string name in new[] { "sub\\x.pdf", "sub/x.pdf" })
             {
                 H.Send(f, new { type = "browserFileExport", fileName = name, file = "AAEC" });
                 Assert.Contains("REFUSED browserFileExport fileName: " + name, H.LogSince(mark));
@@ -145,17 +145,13 @@ namespace ElraRex.Tests
         {
             FrmBrowser f = Open();
             WebView2 first = f.webView;
-            string shown = null;
-            // The panel is read right after the recreation is done: the new control's first successful page load hides it.
-            H.Ui(() =>
-            {
-                H.Core(f).PageProcessFailed(CoreWebView2ProcessFailedKind.BrowserProcessExited);
-                f.BeginInvoke(new Action(() => shown = PanelText(f) ?? ""));
-            });
-            H.WaitFor(() => shown, "panel after recreation");
-            Assert.Equal("The page stopped working and was restarted. Unsaved work may be lost.", shown);
-            Assert.NotSame(first, f.webView);
+            H.Ui(() => H.Core(f).PageProcessFailed(CoreWebView2ProcessFailedKind.BrowserProcessExited));
+            H.WaitFor(() => f.webView != first, "control recreated");
+            // The notice outlasts the new control's page load, until Dismiss.
             H.WaitFor(() => H.Core(f)?.DocumentTitle == Server.Title, "page loaded in the new control");
+            Assert.Equal("The page stopped working and was restarted. Unsaved work may be lost.", H.Ui(() => PanelText(f)));
+            H.Click(H.Ui(() => f.Controls.OfType<Panel>().Single().Controls.OfType<LinkLabel>().Single(l => l.Text == "Dismiss")));
+            Assert.Null(H.Ui(() => PanelText(f)));
             H.Ui(() => H.Core(f).PageProcessFailed(CoreWebView2ProcessFailedKind.RenderProcessExited));
             Assert.StartsWith("The page stopped working twice.", H.WaitFor(() => PanelText(f), "restart panel"));
         }

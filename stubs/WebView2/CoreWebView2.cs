@@ -82,7 +82,14 @@ namespace Microsoft.Web.WebView2.Core
             catch
             {
             }
-            var operation = new CoreWebView2DownloadOperation { Uri = uri, ResultFilePath = Path.Combine(Profile.DefaultDownloadFolderPath, name == "" ? "download" : name) };
+            name = name == "" ? "download" : name;
+            // As a browser does, the proposed path is free in the download folder: " (1)", " (2)" ... before the extension.
+            string proposed = Path.Combine(Profile.DefaultDownloadFolderPath, name);
+            for (int n = 1; File.Exists(proposed); n++)
+            {
+                proposed = Path.Combine(Profile.DefaultDownloadFolderPath, Path.GetFileNameWithoutExtension(name) + " (" + n + ")" + Path.GetExtension(name));
+            }
+            var operation = new CoreWebView2DownloadOperation { Uri = uri, ResultFilePath = proposed };
             var args = new CoreWebView2DownloadStartingEventArgs { DownloadOperation = operation, ResultFilePath = operation.ResultFilePath };
             // A deferral is used here as a run-once guard for the continuation.
             var resume = new CoreWebView2Deferral(() => ContinueDownload(operation, args));
