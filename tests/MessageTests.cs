@@ -111,16 +111,16 @@ namespace ElraRex.Tests
         [Fact]
         public void J13_SessionExpiring_ShowsTheTrayBalloon()
         {
+            // No tray shows under Xvfb; Mono's balloon is a window of its own, which is what is checked.
+            Form Balloon(string text) => H.WaitFor(() => Application.OpenForms.Cast<Form>().FirstOrDefault(o => o.GetType().Name == "BalloonWindow" && o.Visible
+                && o.Text == text), "balloon " + text);
             FrmBrowser f = Open();
             H.Send(f, new { type = "sessionExpiring", minutes = 5 });
-            // No tray shows under Xvfb; Mono's balloon is a window of its own, which is what is checked.
-            Form balloon = H.WaitFor(() => Application.OpenForms.Cast<Form>().FirstOrDefault(o => o.GetType().Name == "BalloonWindow" && o.Visible
-                && o.Text == "Your CalvaRix session expires in 5 minutes - save your work."), "session balloon");
+            Form balloon = Balloon("Your CalvaRix session expires in 5 minutes - save your work.");
             // Without minutes, once the first balloon is closed as its user does (Mono's tray shows one at a time).
             H.Ui(() => balloon.GetType().GetMethod("Close", Type.EmptyTypes).Invoke(balloon, null));
             H.Send(f, new { type = "sessionExpiring" });
-            H.WaitFor(() => Application.OpenForms.Cast<Form>().Any(o => o.GetType().Name == "BalloonWindow" && o.Visible
-                && o.Text == "Your CalvaRix session expires soon - save your work."), "balloon without minutes");
+            Balloon("Your CalvaRix session expires soon - save your work.");
         }
 
         [Fact]
