@@ -584,9 +584,9 @@ namespace ElraRex
 
             // add userName to login page
             await InjectScriptAsync($"document.getElementById('email-login').value = {Newtonsoft.Json.JsonConvert.SerializeObject(clsSettings.UserName ?? "")};");
-            await InjectScriptAsync("document.getElementById('email-login').blur");
+            await InjectScriptAsync("document.getElementById('email-login').blur()");
             await InjectScriptAsync($"document.getElementById('pw-login').value = {Newtonsoft.Json.JsonConvert.SerializeObject(clsSettings.PasswordEncrypt ?? "")};");
-            await InjectScriptAsync("document.getElementById('pw-login').blur");
+            await InjectScriptAsync("document.getElementById('pw-login').blur()");
             await InjectScriptAsync("document.body.style.zoom = '100%'");
         }
 
@@ -705,12 +705,14 @@ namespace ElraRex
                 webView.CoreWebView2.OpenDefaultDownloadDialog();
             }
             downloadOperation = e.DownloadOperation;
-            // A handler is added to each new operation; the field holds only the latest one.
-            downloadOperation.StateChanged += DownloadOperation_StateChanged;
+            // A handler is added to each new operation, with the snapshot taken below for it; the
+            // field holds only the latest one.
+            ExportContext export = null;
+            downloadOperation.StateChanged += (s, a) => DownloadOperation_StateChanged(s, a, export);
             // Snapshot this export's context so the completion handler uses
             // these values even after a later export has overwritten the
             // shared fields.
-            _activeExport = new ExportContext
+            _activeExport = export = new ExportContext
             {
                 ExportType = currActiveExportType,
                 PostProcessArgument = postProcessArgument,
@@ -730,10 +732,9 @@ namespace ElraRex
             }
         }
 
-        private async void DownloadOperation_StateChanged(object? sender, object e)
+        private async void DownloadOperation_StateChanged(object? sender, object e, ExportContext __ctx)
         {
             // Restore this export's context for the whole completion handling.
-            var __ctx = _activeExport;
             ApplyExportContext(__ctx);
             if (!clsSettings.bUseSaveAs)
             {
@@ -749,9 +750,8 @@ namespace ElraRex
                         bool bTestCon = false;
                         foreach (string s in newelExportFileNameList)
                         {
-                            // Each pass overwrites the flag, so only the last name in the list
-                            // decides whether processing runs.
-                            bTestCon = s.Contains(stemp);
+                            // Any name in the list that matches lets processing run.
+                            bTestCon |= s.Contains(stemp);
                         }
                         if (bTestCon)
                         {

@@ -43,29 +43,30 @@ namespace ElraRex
             // Get the existing file permissions
             FileSecurity fileSecurity = File.GetAccessControl(fileName);
 
-            // Check if the "Everyone" group already has the desired permission
-            AuthorizationRuleCollection accessRules = fileSecurity.GetAccessRules(true, true, typeof(NTAccount));
-            // Any inherited or explicit rule with full control counts, since both kinds are read
+            // Check if the "Everyone" group already has the desired permission. The group is
+            // named by its SID, which is the same in every Windows language.
+            SecurityIdentifier everyone = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+            AuthorizationRuleCollection accessRules = fileSecurity.GetAccessRules(true, true, typeof(SecurityIdentifier));
+            // Any inherited or explicit rule with read access counts, since both kinds are read
             // above.
-            bool hasFullControl = false;
+            bool hasReadAccess = false;
 
             foreach (FileSystemAccessRule accessRule in accessRules)
             {
-                // The check looks only for an Allow-or-Deny rule whose name reads exactly
-                // "Everyone"; on a non-English Windows the group has a localized name, so the
-                // match can fail and a rule gets added again.
-                if (accessRule.IdentityReference.Value == "Everyone" && accessRule.FileSystemRights.HasFlag(FileSystemRights.FullControl))
+                // The check looks for an Allow-or-Deny rule of the "Everyone" group.
+                if (accessRule.IdentityReference == everyone && accessRule.FileSystemRights.HasFlag(FileSystemRights.ReadAndExecute))
                 {
-                    hasFullControl = true;
+                    hasReadAccess = true;
                     break;
                 }
             }
 
-            // If the "Everyone" group doesn't have full control, add the permission
-            if (!hasFullControl)
+            // If the "Everyone" group can't read the file, add the permission
+            if (!hasReadAccess)
             {
-                // Add a new access rule for the "Everyone" group with Full control
-                fileSecurity.AddAccessRule(new FileSystemAccessRule("Everyone", FileSystemRights.FullControl, AccessControlType.Allow));
+                // Add a new access rule for the "Everyone" group with read access only: other
+                // accounts can open the file, but not change it or its permissions
+                fileSecurity.AddAccessRule(new FileSystemAccessRule(everyone, FileSystemRights.ReadAndExecute, AccessControlType.Allow));
 
                 // Apply the updated access control list to the file
                 File.SetAccessControl(fileName, fileSecurity);
@@ -73,7 +74,7 @@ namespace ElraRex
             }
             else
             {
-                Console.WriteLine("Everyone already has full control.");
+                Console.WriteLine("Everyone already has read access.");
             }
         }
     }

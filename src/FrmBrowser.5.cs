@@ -9,6 +9,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.AccessControl;
+using System.Security.Principal;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Velopack;
@@ -186,7 +187,7 @@ namespace ElraRex
                     var tempFile = Path.GetFileNameWithoutExtension(DLFiles[fileIndex].fileName);
                     bool gotEm = false;
                     foreach (var item1 in newelExportFileNameList) {
-                        gotEm = item1.Contains(tempFile);
+                        gotEm |= item1.Contains(tempFile);
                     }
                     if (gotEm) {
                         foreach (var item in newelExportFileNameList) {
@@ -308,6 +309,9 @@ namespace ElraRex
                     Log("PerPieceFinalize EXCEPTION i=" + fileIndex + " exportPath=[" + exportPath + "] currActiveExportType=" + currActiveExportType.ToString() + " ex=" + cve);
                     MessageBox.Show(this, cve.Message);
                 }
+                finally {
+                    sf.Dispose();
+                }
             }
             clsSettings.bUseSaveAs = TempUseSaveAs;
             // Single end-of-batch post.
@@ -403,8 +407,10 @@ namespace ElraRex
                     Directory.CreateDirectory(path);
 
                     DirectorySecurity ds = Directory.GetAccessControl(path);
-                    ds.AddAccessRule(new FileSystemAccessRule("Everyone",
-                        FileSystemRights.FullControl,
+                    // Other accounts may read the exports (the SID names "Everyone" in every
+                    // Windows language), but not change them.
+                    ds.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null),
+                        FileSystemRights.ReadAndExecute,
                         InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit,
                         PropagationFlags.None,
                         AccessControlType.Allow));

@@ -27,7 +27,7 @@ namespace ElraRex
             dynamic model = JsonConvert.DeserializeObject(e.WebMessageAsJson);
             try { Log("WebMessage type=[" + (string)model["type"] + "] text=[" + (string)model["text"] + "] path=[" + (string)model["path"] + "] fileName=[" + (string)model["fileName"] + "]"); }
             catch (Exception fieldEx) { Log("WebMessage (unparseable fields): " + fieldEx.Message); }
-            if (model["postProcessCL"] != null || model["postProcessCL"] != "")
+            if (model["postProcessCL"] != null && model["postProcessCL"] != "")
             {
                 try { winxIsoPath = (string)model["postProcessCL"]; }
                 catch { winxIsoPath = ""; }

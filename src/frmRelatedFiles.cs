@@ -131,11 +131,11 @@ namespace ElraRex
 
        private async void frmRelatedFiles_DragDrop(object sender, DragEventArgs e)
           {
-               // The handler returns to the drop source at this await, and the dropped items are
-               // read 0.2 seconds later.
+               // The dropped items are read before the handler returns to the drop source at this
+               // await, as the source may release them then; they are handled 0.2 seconds later.
+               string[] files = (string[])e.Data.GetData(DataFormats.FileDrop);
                await Task.Delay(TimeSpan.FromSeconds(0.2));
 
-               string[] files = (string[])e.Data.GetData(DataFormats.FileDrop);
                foreach (string item in files)
                {
                     // Directories are tested first. An item that is neither a folder nor a file

@@ -120,6 +120,16 @@ namespace ElraRex.Tests
                 postProcessArgument = "-in '" + same + "\\\\job.nc'" });
             H.Ui(() => H.Core(f).PageStartDownload(H.Web.File("again.nc", "G0")));
             Assert.Equal("-in " + same + "\\again.nc", H.Args(pp, 2)[1]);
+            // A laser export that starts before the CNC download completes leaves that download its own export.
+            H.Ui(() =>
+            {
+                H.Send(f, new { type = "cncExport", text = "Cnc7b", path = "", fileName = "b.nc", postProcessCLPath = pp, postProcessArgument = "-in b.nc" });
+                H.Core(f).PageStartDownload(H.Web.File("b.nc", "G0"));
+                H.Send(f, new { type = "laserExport", text = "Laser7b", path = "", isLaser = true });
+                H.Core(f).PageStartDownload(H.Web.File("b.dxf", "0"));
+            });
+            Assert.Equal("-in b.nc", H.Args(pp, 3)[2]);
+            H.WaitPosted(f, "sb-CncSaveAsFileName:b.nc");
         }
 
         [Fact]

@@ -97,8 +97,14 @@ namespace ElraRex.Tests
             H.Answer(DialogResult.OK, "trash");
             H.WaitFor(() => !File.Exists(plan), "file deleted from disk");
             // Attach by drag and drop (the Attach buttons open a folder or file dialog instead).
-            H.Ui(() => typeof(Control).GetMethod("OnDragDrop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(d,
-                new object[] { new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { loose }), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy) }));
+            var drop = new DataObject(DataFormats.FileDrop, new[] { loose });
+            H.Ui(() =>
+            {
+                typeof(Control).GetMethod("OnDragDrop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(d,
+                    new object[] { new DragEventArgs(drop, 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy) });
+                // As a drop source does, it takes its data back once the drop has returned.
+                drop.SetData(DataFormats.FileDrop, new string[0]);
+            });
             H.WaitPosted(f, "{\"type\":\"AttachedRelatedFile\", \"message\":\"" + loose + "\", \"index\":\"0\"");
             H.Send(f, new { type = "populateFolders", model = new { SelectedPath = "FOLD!" + dir, LoopPaths = new[] { new { Path = "FOLD!" + H.Home }, new { Path = "FOLD!" + dir } } } });
             Assert.Equal("[Unspecified],home,rel16", Items(d, "lstFolders"));
