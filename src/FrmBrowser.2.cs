@@ -712,7 +712,7 @@ namespace ElraRex
             // Snapshot this export's context so the completion handler uses
             // these values even after a later export has overwritten the
             // shared fields.
-            _activeExport = export = new ExportContext
+            export = new ExportContext
             {
                 ExportType = currActiveExportType,
                 PostProcessArgument = postProcessArgument,

@@ -68,7 +68,6 @@ namespace ElraRex
             public bool IsLaser;
             public string CncPath;
         }
-        ExportContext _activeExport = null;
 
         //variables
         clsAdapters moAdapters = new clsAdapters();
