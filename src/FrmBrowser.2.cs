@@ -705,14 +705,10 @@ namespace ElraRex
                 webView.CoreWebView2.OpenDefaultDownloadDialog();
             }
             downloadOperation = e.DownloadOperation;
-            // A handler is added to each new operation, with the snapshot taken below for it; the
-            // field holds only the latest one.
-            ExportContext export = null;
-            downloadOperation.StateChanged += (s, a) => DownloadOperation_StateChanged(s, a, export);
             // Snapshot this export's context so the completion handler uses
             // these values even after a later export has overwritten the
             // shared fields.
-            export = new ExportContext
+            ExportContext export = new ExportContext
             {
                 ExportType = currActiveExportType,
                 PostProcessArgument = postProcessArgument,
@@ -722,6 +718,9 @@ namespace ElraRex
                 ExportMode = exportMode,
                 CncPath = cncPath,
             };
+            // A handler is added to each new operation, with its own snapshot; the field holds
+            // only the latest one.
+            downloadOperation.StateChanged += (s, a) => DownloadOperation_StateChanged(s, a, export);
 
             // Arguments are queued only in direct mode; Save As mode builds its argument after
             // completion.
