@@ -594,8 +594,8 @@ namespace ElraRex
         // Hold the window open (at most 3s, at least 2s) until the web UI reports its browser log upload is done.
         private void WaitForSignOutAndLogUpload() {
             var sw = System.Diagnostics.Stopwatch.StartNew();
-            while (sw.ElapsedMilliseconds < 3000) {
-                if (_browserLogAcked && sw.ElapsedMilliseconds >= 2000) break;
+            while (sw.ElapsedMilliseconds < CloseWaitMaxMs) {
+                if (_browserLogAcked && sw.ElapsedMilliseconds >= CloseWaitMinMs) break;
                 System.Windows.Forms.Application.DoEvents();
                 System.Threading.Thread.Sleep(50);
             }
