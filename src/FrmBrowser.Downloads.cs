@@ -429,7 +429,7 @@ namespace ElraRex
                     webView.CoreWebView2.PermissionRequested += CoreWebView2_PermissionRequested;
                     // Logs the stored download decisions and stores Allow for
                     // the app origin; runs in the background.
-                    Task taskpermission = RescueDownloadPermissionAsync();
+                    _ = RescueDownloadPermissionAsync();
                     // Navigation comes last so all handlers are attached before the first page
                     // loads.
                     webView.CoreWebView2.Navigate(clsSettings.sWebAddress);
@@ -526,9 +526,8 @@ namespace ElraRex
                     // Allow is stored for the app origin on every start, so a stored Block from an
                     // earlier prompt is overwritten.
                     await webView.CoreWebView2.Profile.SetPermissionStateAsync(CoreWebView2PermissionKind.MultipleAutomaticDownloads, origin, CoreWebView2PermissionState.Allow);
-                    string after = origin;
                     cur = await DescribeStoredDownloadPermissionsAsync();
-                    Log("download permission set Allow for " + after + "; now stored: " + cur);
+                    Log("download permission set Allow for " + origin + "; now stored: " + cur);
                 }
             }
             catch (Exception ex) { Log("RescueDownloadPermission: " + ex); }
@@ -727,7 +726,7 @@ namespace ElraRex
             if (!string.IsNullOrEmpty(postProcessCLPath) && !string.IsNullOrEmpty(postProcessArgument)
                 && !clsSettings.bUseSaveAs)
             {
-                postProcessArgumentList.Add(postProcessArgument.ToString());
+                postProcessArgumentList.Add(postProcessArgument);
             }
         }
 
@@ -911,8 +910,7 @@ namespace ElraRex
             }
             // Whitespace is trimmed first, then quotes: "  \"C:\\pp.exe\" " becomes C:\pp.exe.
             // Quotes inside the path are kept.
-            string p = clPath.Trim().Trim('"');
-            return p;
+            return clPath.Trim().Trim('"');
         }
 
         // Starts the post-processor program. Paths pasted from Explorer may be

@@ -329,16 +329,14 @@ namespace ElraRex
             }
             path = path.Replace("\\\\", "\\");
             if (path == "\\") {
-                path = relativePath;
-                path = System.Environment.GetEnvironmentVariable("USERPROFILE") + @"\Downloads" + @"\" + path;
+                path = System.Environment.GetEnvironmentVariable("USERPROFILE") + @"\Downloads" + @"\" + relativePath;
             }
             if (!Directory.Exists(path)) {
                 try {
                     Directory.CreateDirectory(path);
                 }
                 catch (Exception) {
-                    path = relativePath;
-                    path = System.Environment.GetEnvironmentVariable("USERPROFILE") + @"\Downloads" + @"\" + path;
+                    path = System.Environment.GetEnvironmentVariable("USERPROFILE") + @"\Downloads" + @"\" + relativePath;
                 }
 
             }
@@ -356,8 +354,7 @@ namespace ElraRex
 
         private void doLaserExport(string relativePath, string path) {
             if ((path == "\\" || path == "") && !Directory.Exists(moSaveLocations.cncExport)) {
-                path = relativePath;
-                path = System.Environment.GetEnvironmentVariable("USERPROFILE") + @"\Downloads" + @"\" + path;
+                path = System.Environment.GetEnvironmentVariable("USERPROFILE") + @"\Downloads" + @"\" + relativePath;
             }
             else {
                 path = moSaveLocations.cncExport;
@@ -368,8 +365,7 @@ namespace ElraRex
                 }
                 catch (Exception ex) {
                     MessageBox.Show("Error Creating DownloadDirectory: " + path + Environment.NewLine + "Error Information: " + ex.Message);
-                    path = relativePath;
-                    path = System.Environment.GetEnvironmentVariable("USERPROFILE") + @"\Downloads" + @"\" + path;
+                    path = System.Environment.GetEnvironmentVariable("USERPROFILE") + @"\Downloads" + @"\" + relativePath;
                 }
 
             }
@@ -678,8 +674,7 @@ namespace ElraRex
         }
 
         public string Execute(string Script) {
-            var wvAsyncOp = webView.CoreWebView2.ExecuteScriptAsync(Script);
-            return CustomWait(wvAsyncOp);
+            return CustomWait(webView.CoreWebView2.ExecuteScriptAsync(Script));
         }
 
         // Waits at most ScriptWaitMs for the script result in a nested dispatcher frame; null when it doesn't come.

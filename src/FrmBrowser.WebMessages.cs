@@ -45,8 +45,8 @@ namespace ElraRex
             }
             if (model["model"] != null)
             {
-                sSelectFolder = ((RelatedFileViewModel)JsonConvert.DeserializeObject<RelatedFileViewModel>(model["model"].ToString())).SelectedPath;
-                viewModel = (RelatedFileViewModel)JsonConvert.DeserializeObject<RelatedFileViewModel>(model["model"].ToString());
+                sSelectFolder = JsonConvert.DeserializeObject<RelatedFileViewModel>(model["model"].ToString()).SelectedPath;
+                viewModel = JsonConvert.DeserializeObject<RelatedFileViewModel>(model["model"].ToString());
             }
 
             try
@@ -58,7 +58,7 @@ namespace ElraRex
                         doCNCExport((string)model["text"], (string)model["path"]);
                         break;
                     case "cncExportPerPiece":
-                        dynamic _perPieceFiles = JsonConvert.DeserializeObject<List<ElraRex.classes.FilesModel>>(model["dlFiles"].ToString());
+                        List<FilesModel> _perPieceFiles = JsonConvert.DeserializeObject<List<FilesModel>>(model["dlFiles"].ToString());
                         bool _perPieceOneSave = (bool)model["oneSavePrompt"];
                         this.BeginInvoke(new Action(() => doCNCExportPerPiece(_perPieceFiles, _perPieceOneSave)));
                         break;
@@ -112,7 +112,7 @@ namespace ElraRex
                         SetPrintBedSaveAs();
                         break;
                     case "showRelatedFileBrowser":
-                        if (relatedFiles == null || relatedFiles.IsDisposed) { relatedFiles = new ElraRex.frmRelatedFiles(this); }
+                        if (relatedFiles == null || relatedFiles.IsDisposed) { relatedFiles = new frmRelatedFiles(this); }
                         relatedFileString = (string)model["relatedFileString"];
                         this.BeginInvoke(new Action(() => relatedFiles.ShowDialog(this)));
                         break;
