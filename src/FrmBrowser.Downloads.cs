@@ -381,7 +381,7 @@ namespace ElraRex
 
                 // The print dialog is shown once after this popup's first navigation; the handler
                 // then removes itself.
-                webView.CoreWebView2.NavigationCompleted += CoreWebView2_NavigationCompletedDefferal;
+                webView.CoreWebView2.NavigationCompleted += CoreWebView2_NavigationCompletedDeferral;
                 WindowState = FormWindowState.Normal;
                 SetWindowSize();
             }
@@ -604,13 +604,13 @@ namespace ElraRex
             }
         }
 
-        private async void CoreWebView2_NavigationCompletedDefferal(object sender, CoreWebView2NavigationCompletedEventArgs e)
+        private async void CoreWebView2_NavigationCompletedDeferral(object sender, CoreWebView2NavigationCompletedEventArgs e)
         {
             try
             {
                 await Task.Delay(TimeSpan.FromSeconds(1.5));
                 webView.CoreWebView2.ShowPrintUI(CoreWebView2PrintDialogKind.System);
-                webView.CoreWebView2.NavigationCompleted -= CoreWebView2_NavigationCompletedDefferal;
+                webView.CoreWebView2.NavigationCompleted -= CoreWebView2_NavigationCompletedDeferral;
             }
             catch (Exception ex)
             {
@@ -730,10 +730,10 @@ namespace ElraRex
             }
         }
 
-        private async void DownloadOperation_StateChanged(object? sender, object e, ExportContext __ctx)
+        private async void DownloadOperation_StateChanged(object? sender, object e, ExportContext export)
         {
             // Restore this export's context for the whole completion handling.
-            ApplyExportContext(__ctx);
+            ApplyExportContext(export);
             if (!clsSettings.bUseSaveAs)
             {
                     try
@@ -744,14 +744,14 @@ namespace ElraRex
                             return;
                         }
 
-                        String stemp = Path.GetFileNameWithoutExtension(fileName);
-                        bool bTestCon = false;
+                        String baseName = Path.GetFileNameWithoutExtension(fileName);
+                        bool nameQueued = false;
                         foreach (string s in newelExportFileNameList)
                         {
                             // Any name in the list that matches lets processing run.
-                            bTestCon |= s.Contains(stemp);
+                            nameQueued |= s.Contains(baseName);
                         }
-                        if (bTestCon)
+                        if (nameQueued)
                         {
                             // This completion takes both lists for itself before its first await, so a
                             // download that starts or completes meanwhile neither changes them nor
@@ -774,7 +774,7 @@ namespace ElraRex
                                     // Each queued argument is used once, in order, with the export
                                     // name swapped for this piece's name and doubled backslashes
                                     // collapsed.
-                                    string stempArg = arguments[0].Replace(fileName, element).Replace("\\\\", "\\");
+                                    string pieceArgument = arguments[0].Replace(fileName, element).Replace("\\\\", "\\");
                                     arguments.RemoveAt(0);
 
                                     // The allow check runs again for each piece, just before that
@@ -782,7 +782,7 @@ namespace ElraRex
                                     if (PostProcessorAllowed(postProcessCLPath))
                                     {
                                         Log("post-processor start (per piece): " + NormalizeExePath(postProcessCLPath));
-                                        using (var si = Process.Start(NormalizeExePath(postProcessCLPath), stempArg))
+                                        using (var si = Process.Start(NormalizeExePath(postProcessCLPath), pieceArgument))
                                         {
                                         }
                                     }
@@ -812,7 +812,7 @@ namespace ElraRex
                     string finalName = Path.GetFileName(fileName);
                     // The snapshot is applied again because other handlers may have run and
                     // changed the shared fields while this one was paused.
-                    ApplyExportContext(__ctx);
+                    ApplyExportContext(export);
                     GiveFilePermission(fileName);
                     if (currActiveExportType == ExportType.cncExport)
                     {
@@ -821,13 +821,13 @@ namespace ElraRex
                         double parsedDelay;
                         // The configured delay in seconds is used when it parses as a number;
                         // otherwise 0.8 s.
-                        if (double.TryParse(clsSettings.iPostProcessorDelay, out parsedDelay))
+                        if (double.TryParse(clsSettings.sPostProcessorDelay, out parsedDelay))
                         {
                             delay = parsedDelay;
                         }
                         await Task.Delay(TimeSpan.FromSeconds(delay));
                         // Applied once more after the wait, for the same reason.
-                        ApplyExportContext(__ctx);
+                        ApplyExportContext(export);
                         string gcodeFileName = string.IsNullOrEmpty(origFileName) ? finalName : origFileName;
                         string gcodeFilePath = "";
                         FixGCodeFilePathOnSaveas(fileName, gcodeFileName, ref gcodeFilePath);

@@ -143,9 +143,9 @@ namespace ElraRex
             DLFiles = DLFiles.OrderBy(x => x.index).ToList();
             var currentExportPath = GetCurrExportPath();
             for (int fileIndex = 0; fileIndex <= DLFiles.Count - 1; fileIndex++) {
-                var fileFile = DLFiles[fileIndex].fileName;
+                var pieceFileName = DLFiles[fileIndex].fileName;
                 var exPath = currentExportPath ?? webView.CoreWebView2.Profile.DefaultDownloadFolderPath;
-                newelExportFileNameList.Add(fileFile);
+                newelExportFileNameList.Add(pieceFileName);
                 if (clsSettings.bUseSaveAs) {
                     newelExportFileNameList = new List<string>();
                     var tempPath = fileHelper.GetTempFolder();
@@ -164,19 +164,19 @@ namespace ElraRex
             var currentExportPath = GetCurrExportPath();
             var exportPath = currentExportPath == null ? webView.CoreWebView2.Profile.DefaultDownloadFolderPath : currentExportPath;
             // CNC: remember the chosen folder per job and offer it as the start folder.
-            bool _cncSticky = currActiveExportType == ExportType.cncExport;
+            bool cncSticky = currActiveExportType == ExportType.cncExport;
             // Post hasLaserExport once after all pieces.
-            bool _postLaserAfterBatch = currActiveExportType == ExportType.cncExport && !isLaser;
-            string _jobMainPath = exportPath;
-            if (_cncSticky && !PathsEqual(_stickyCncJobKey, _jobMainPath)) {
+            bool postLaserAfterBatch = currActiveExportType == ExportType.cncExport && !isLaser;
+            string jobMainPath = exportPath;
+            if (cncSticky && !PathsEqual(_stickyCncJobKey, jobMainPath)) {
                 _stickyCncFolder = "";
-                _stickyCncJobKey = _jobMainPath;
+                _stickyCncJobKey = jobMainPath;
             }
             Log("PerPieceFinalize START files=" + (DLFiles == null ? "null" : DLFiles.Count.ToString())
                 + " oneSavePrompt=" + oneSavePrompt + " TempUseSaveAs=" + TempUseSaveAs
                 + " currActiveExportType=" + currActiveExportType.ToString()
                 + " exportPath=[" + exportPath + "] sticky=[" + _stickyCncFolder + "]");
-            string _saveAsBaseName = "";
+            string saveAsBaseName = "";
 
             for (int fileIndex = 0; fileIndex <= DLFiles.Count - 1; fileIndex++) {
                 if (fileIndex > 0 && oneSavePrompt) {
@@ -184,12 +184,12 @@ namespace ElraRex
                 }
 
                 if (!clsSettings.bUseSaveAs && !TempUseSaveAs) {
-                    var tempFile = Path.GetFileNameWithoutExtension(DLFiles[fileIndex].fileName);
-                    bool gotEm = false;
-                    foreach (var item1 in newelExportFileNameList) {
-                        gotEm |= item1.Contains(tempFile);
+                    var baseName = Path.GetFileNameWithoutExtension(DLFiles[fileIndex].fileName);
+                    bool nameQueued = false;
+                    foreach (var queuedName in newelExportFileNameList) {
+                        nameQueued |= queuedName.Contains(baseName);
                     }
-                    if (gotEm) {
+                    if (nameQueued) {
                         foreach (var item in newelExportFileNameList) {
                             await Task.Delay(TimeSpan.FromSeconds(0.8));
                             try {
@@ -215,20 +215,20 @@ namespace ElraRex
                 }
 
                 SaveFileDialog sf = new SaveFileDialog();
-                var CheckPathDownload = moFileHelper.CheckPathDownload(String.Empty);
+                var downloadsFolder = moFileHelper.CheckPathDownload(String.Empty);
                 string currFileName = Path.GetFileName(DLFiles[fileIndex].fileName);
-                var gsTempFile = CheckPathDownload + currFileName;
-                var currExtension = Path.GetExtension(gsTempFile);
+                var pieceDownloadPath = downloadsFolder + currFileName;
+                var currExtension = Path.GetExtension(pieceDownloadPath);
                 try {
-                    string _saveDlgFolder = _cncSticky && fileIndex == 0
+                    string saveDlgFolder = cncSticky && fileIndex == 0
                         && !string.IsNullOrEmpty(_stickyCncFolder) && System.IO.Directory.Exists(_stickyCncFolder)
                         ? _stickyCncFolder : exportPath;
-                    string _saveDlgDir = string.IsNullOrEmpty(_saveDlgFolder) || _saveDlgFolder.EndsWith(@"\")
-                        ? _saveDlgFolder : _saveDlgFolder + @"\";
+                    string saveDlgDir = string.IsNullOrEmpty(saveDlgFolder) || saveDlgFolder.EndsWith(@"\")
+                        ? saveDlgFolder : saveDlgFolder + @"\";
                     Log("PerPieceFinalize LOOP i=" + fileIndex + " bUseSaveAs=" + clsSettings.bUseSaveAs
                         + " currActiveExportType=" + currActiveExportType.ToString()
-                        + " initialDir=[" + _saveDlgDir + "] exportPath=[" + exportPath + "] sticky=[" + _stickyCncFolder + "] file=[" + currFileName + "]");
-                    SetSafeInitialDirectory(sf, _saveDlgDir);
+                        + " initialDir=[" + saveDlgDir + "] exportPath=[" + exportPath + "] sticky=[" + _stickyCncFolder + "] file=[" + currFileName + "]");
+                    SetSafeInitialDirectory(sf, saveDlgDir);
                     sf.FileName = currFileName;
                     sf.Filter = currExtension.Replace(".", "") + " File (*" + currExtension + ")|" + "*" + currExtension;
                     sf.DefaultExt = currExtension;
@@ -236,11 +236,11 @@ namespace ElraRex
                     if (clsSettings.bUseSaveAs) {
                         if (sf.ShowDialog(this) == DialogResult.OK) {
                             fileName = sf.FileName;
-                            _saveAsBaseName = Path.GetFileNameWithoutExtension(sf.FileName);
-                            string _chosenDir = Path.GetDirectoryName(sf.FileName);
-                            if (_cncSticky && !string.IsNullOrEmpty(_chosenDir)) {
-                                _stickyCncFolder = _chosenDir;
-                                _stickyCncJobKey = _jobMainPath;
+                            saveAsBaseName = Path.GetFileNameWithoutExtension(sf.FileName);
+                            string chosenDir = Path.GetDirectoryName(sf.FileName);
+                            if (cncSticky && !string.IsNullOrEmpty(chosenDir)) {
+                                _stickyCncFolder = chosenDir;
+                                _stickyCncJobKey = jobMainPath;
                             }
                             Log("PerPieceFinalize i=" + fileIndex + " chosen=[" + fileName + "] -> sticky=[" + _stickyCncFolder + "]");
                             var changedFileName = Path.GetFileName(fileName);
@@ -248,11 +248,11 @@ namespace ElraRex
                                 PostCNCSaveAsFileName(changedFileName);
                             }
                             exportPath = Path.GetDirectoryName(sf.FileName) + @"\";
-                            if (gsTempFile != null) {
+                            if (pieceDownloadPath != null) {
                                 byte[] dataAsBytes = System.Text.Encoding.UTF8.GetBytes(DLFiles[fileIndex].file);
                                 File.WriteAllBytes(fileName, dataAsBytes);
                                 if (currActiveExportType == ExportType.cncExport) {
-                                    FixGCodeFilePathOnSaveas(fileName, gsTempFile, ref changedPath);
+                                    FixGCodeFilePathOnSaveas(fileName, pieceDownloadPath, ref changedPath);
                                     var changedPathPostProcessArgument = Path.GetDirectoryName(System.Text.RegularExpressions.Regex.Match(postProcessArgument, "\"([^\"]+)\"").Groups[1].Value);
                                     FixPostProcessArgumentOnSaveAs(changedPathPostProcessArgument, changedPath, origFileName, changedFileName, ref changedPathPostProcessArgument);
                                     if (!String.IsNullOrEmpty(postProcessCLPath) && !String.IsNullOrEmpty(postProcessArgument)) {
@@ -267,7 +267,7 @@ namespace ElraRex
                         }
                         else {
                             await Task.Delay(TimeSpan.FromSeconds(1.5));
-                            File.Delete(gsTempFile);
+                            File.Delete(pieceDownloadPath);
                             if (oneSavePrompt && fileIndex == 0) {
                                 Log("PerPieceFinalize CANCELLED at piece 0 (oneSavePrompt) — batch aborted, nothing written");
                                 return;
@@ -276,20 +276,20 @@ namespace ElraRex
                     }
                     if (oneSavePrompt && fileIndex > 0 || !TempUseSaveAs) {
                         fileName = Path.Combine(exportPath, currFileName);
-                        if (DLFiles[fileIndex].useBaseName && !string.IsNullOrEmpty(_saveAsBaseName)) {
-                            fileName = exportPath + _saveAsBaseName + currExtension;
+                        if (DLFiles[fileIndex].useBaseName && !string.IsNullOrEmpty(saveAsBaseName)) {
+                            fileName = exportPath + saveAsBaseName + currExtension;
                         }
                         var changedFileName = Path.GetFileName(fileName);
                         if (fileIndex == 0 && currActiveExportType == ExportType.cncExport) {
                             PostCNCSaveAsFileName(changedFileName);
                         }
-                        if (gsTempFile != null) {
+                        if (pieceDownloadPath != null) {
                             byte[] dataAsBytes = System.Text.Encoding.UTF8.GetBytes(DLFiles[fileIndex].file);
                             File.WriteAllBytes(fileName, dataAsBytes);
                             await Task.Delay(TimeSpan.FromSeconds(1.5));
                             MessageBox.Show(this, changedFileName + " saved in " + exportPath);
                             if (currActiveExportType == ExportType.cncExport && !DLFiles[fileIndex].useBaseName) {
-                                FixGCodeFilePathOnSaveas(fileName, gsTempFile, ref changedPath);
+                                FixGCodeFilePathOnSaveas(fileName, pieceDownloadPath, ref changedPath);
                                 var changedPathPostProcessArgument = postProcessArgument;
                                 FixPostProcessArgumentOnSaveAs(exportPath, changedPath, origFileName, changedFileName, ref changedPathPostProcessArgument);
                                 if (!String.IsNullOrEmpty(postProcessCLPath) && !String.IsNullOrEmpty(postProcessArgument)) {
@@ -315,7 +315,7 @@ namespace ElraRex
             }
             clsSettings.bUseSaveAs = TempUseSaveAs;
             // Single end-of-batch post.
-            if (_postLaserAfterBatch) {
+            if (postLaserAfterBatch) {
                 Log("PerPieceFinalize POST hasLaserExport (once, after batch)");
                 webView.CoreWebView2.PostWebMessageAsString("hasLaserExport");
             }

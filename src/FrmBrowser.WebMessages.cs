@@ -58,9 +58,9 @@ namespace ElraRex
                         doCNCExport((string)model["text"], (string)model["path"]);
                         break;
                     case "cncExportPerPiece":
-                        List<FilesModel> _perPieceFiles = JsonConvert.DeserializeObject<List<FilesModel>>(model["dlFiles"].ToString());
-                        bool _perPieceOneSave = (bool)model["oneSavePrompt"];
-                        this.BeginInvoke(new Action(() => doCNCExportPerPiece(_perPieceFiles, _perPieceOneSave)));
+                        List<FilesModel> perPieceFiles = JsonConvert.DeserializeObject<List<FilesModel>>(model["dlFiles"].ToString());
+                        bool perPieceOneSave = (bool)model["oneSavePrompt"];
+                        this.BeginInvoke(new Action(() => doCNCExportPerPiece(perPieceFiles, perPieceOneSave)));
                         break;
                     case "laserExport":
                         if (!IsSafeFolderPath((string)model["path"])) { Log("REFUSED laserExport path: " + (string)model["path"]); break; }
@@ -83,10 +83,10 @@ namespace ElraRex
                         doSpreadSheetExport((string)model["text"]);
                         break;
                     case "browserFileExport":
-                        string _bfeName = (string)model["fileName"];
-                        string _bfeFile = (string)model["file"];
-                        if (!IsSafeFileName(_bfeName)) { Log("REFUSED browserFileExport fileName: " + _bfeName); break; }
-                        this.BeginInvoke(new Action(() => doBrowserFileExport(_bfeName, _bfeFile)));
+                        string browserFileName = (string)model["fileName"];
+                        string browserFileContent = (string)model["file"];
+                        if (!IsSafeFileName(browserFileName)) { Log("REFUSED browserFileExport fileName: " + browserFileName); break; }
+                        this.BeginInvoke(new Action(() => doBrowserFileExport(browserFileName, browserFileContent)));
                         break;
                     case "titlebar":
                         doUpdateTitleBar((string)model["text"]);

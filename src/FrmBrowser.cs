@@ -422,7 +422,7 @@ namespace ElraRex
                     + " | WebView2 " + webView2Version
                     + " | site " + site
                     + " | useSaveAs=" + clsSettings.bUseSaveAs
-                    + " | postProcessorDelay=" + clsSettings.iPostProcessorDelay
+                    + " | postProcessorDelay=" + clsSettings.sPostProcessorDelay
                     + " | velopack=" + clsUpdater.IsVelopackInstall
                     + " | freeSystemDrive=" + freeSpace
                     + " | tz=" + TimeZoneInfo.Local.Id + " =====");
@@ -751,7 +751,7 @@ namespace ElraRex
                 DisarmRecoveryWatchdog();
                 Log("recreating WebView2 control");
                 var old = webView;
-                var svc = new WebView2
+                var replacement = new WebView2
                 {
                     AllowExternalDrop = old.AllowExternalDrop,
                     DefaultBackgroundColor = old.DefaultBackgroundColor,
@@ -762,17 +762,17 @@ namespace ElraRex
                 };
                 // The new control must get the same handlers as the designer-made one, or drag,
                 // keys and mouse would stop working after a recovery.
-                svc.DragDrop += new System.Windows.Forms.DragEventHandler(webView_DragDrop);
-                svc.KeyDown += new System.Windows.Forms.KeyEventHandler(webView_KeyDown);
-                svc.MouseDown += new System.Windows.Forms.MouseEventHandler(webView_MouseDown);
-                svc.Validating += new System.ComponentModel.CancelEventHandler(webView_Validating);
+                replacement.DragDrop += new System.Windows.Forms.DragEventHandler(webView_DragDrop);
+                replacement.KeyDown += new System.Windows.Forms.KeyEventHandler(webView_KeyDown);
+                replacement.MouseDown += new System.Windows.Forms.MouseEventHandler(webView_MouseDown);
+                replacement.Validating += new System.ComponentModel.CancelEventHandler(webView_Validating);
                 this.Controls.Remove(old);
                 try { old.Dispose(); } catch (Exception ex) { Log("dispose old WebView2: " + ex.Message); }
-                webView = svc;
-                this.Controls.Add(svc);
+                webView = replacement;
+                this.Controls.Add(replacement);
                 // Index 0 keeps the fill-docked browser in front of the banners at index 1, so the
                 // top-docked banners still lay out above it.
-                this.Controls.SetChildIndex(svc, 0);
+                this.Controls.SetChildIndex(replacement, 0);
                 Reload();
                 // The banner is shown after Reload because Reload hides any problem panel.
                 ShowProblemPanel("The page stopped working and was restarted. Unsaved work may be lost.", "Dismiss", HideProblemPanel);

@@ -185,7 +185,7 @@ private void frmRelatedFiles_DragEnter(object sender, DragEventArgs e)
                 for (int i = 0; i < viewModel.LoopPaths.Count; i++)
                 {
                     string relPath = viewModel.LoopPaths[i].Path;
-                    string sCp = relPath;
+                    string entryPath = relPath;
                     // Folder entries carry the "FOLD!" prefix and file entries are plain paths.
                     // For example, "FOLD!C:\Jobs\1042" is listed as "1042".
                     if (relPath.StartsWith("FOLD!"))
@@ -196,7 +196,7 @@ private void frmRelatedFiles_DragEnter(object sender, DragEventArgs e)
                         ((System.Collections.Generic.Dictionary<int, int>)lstFolders.Tag)[nIndex] = i;
                         if (!string.IsNullOrEmpty(sSelectFolder))
                         {
-                            if (sCp == sSelectFolder)
+                            if (entryPath == sSelectFolder)
                             {
                                 nIndexToSelect = nIndex;
                                 CollectionIndexForCurrFolder = nIndexToSelect;

@@ -20,7 +20,7 @@ namespace ElraRex
             clsSettings.ReadSettingsValues();
             txtWebAddress.Text = clsSettings.sWebAddress;
             chkUseSaveAs.Checked = clsSettings.bUseSaveAs;
-            txtPostProcessorDelay.Text = clsSettings.iPostProcessorDelay;
+            txtPostProcessorDelay.Text = clsSettings.sPostProcessorDelay;
             chkGivePermission.Checked = clsSettings.bGivePermission;
             txtUserName.Text = clsSettings.UserName;
             txtPassword.Text = clsSettings.PasswordEncrypt;

@@ -13,7 +13,7 @@ namespace ElraRex.classes
     {
         public static string sWebAddress = "";
         public static bool bUseSaveAs;
-        public static string iPostProcessorDelay = "0.8";
+        public static string sPostProcessorDelay = "0.8";
         public static bool bGivePermission;
         public static string UserName = "";
         public static string PasswordEncrypt = "";
@@ -34,7 +34,7 @@ namespace ElraRex.classes
             JObject json = Load();
             sWebAddress = (string)json["webAddress"] ?? "";
             bUseSaveAs = (bool?)json["useSaveAs"] ?? false;
-            iPostProcessorDelay = (string)json["postProcessorDelay"] ?? "";
+            sPostProcessorDelay = (string)json["postProcessorDelay"] ?? "";
             bGivePermission = (bool?)json["givePermission"] ?? false;
             UserName = (string)json["userName"] ?? "";
             PasswordEncrypt = (string)json["password"] ?? "";
