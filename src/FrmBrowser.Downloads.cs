@@ -1,22 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
 using System.IO;
-using System.Linq;
-using System.Net;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using System.Timers;
 using Microsoft.Web.WebView2.Core;
 using ElraRex.classes;
-using Microsoft.VisualBasic;
-using System.Web;
-using System.Net.WebSockets;
-using System.Runtime.Remoting.Messaging;
 using System.Diagnostics;
-using System.Windows.Forms.VisualStyles;
-using Button = System.Windows.Forms.Button;
-using TextBox = System.Windows.Forms.TextBox;
 
 namespace ElraRex
 {

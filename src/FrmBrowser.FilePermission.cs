@@ -1,10 +1,6 @@
 using System;
 using System.Windows.Forms;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
-using Newtonsoft.Json;
 using ElraRex.classes;
-using Newtonsoft.Json.Linq;
 using System.IO;
 using System.Security.AccessControl;
 using System.Security.Principal;

@@ -1,15 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using ElraRex.classes;
-using System.Deployment.Application;
-using Velopack;
-using System.IO.Compression;
 
 namespace ElraRex
 {
