@@ -249,7 +249,6 @@ namespace ElraRex
             }
         }
 
-        // ----- the setter, every call of it logged with its value -----
         // Logs the value read before and after. A drive root is skipped,
         // Chromium refuses it for DefaultDownloadFolderPath.
         private void SetDefaultDownloadFolder(string? path, string site)
@@ -325,7 +324,6 @@ namespace ElraRex
             Log("SKIP DefaultDownloadFolderPath (direct mode) site=[" + site + "] path=[" + path + "]");
         }
 
-        // ----- pure string work (shared by every route) -----
         private static string GetUniqueFilePath(string folder, string fileName)
         {
             // Appends " (1)", " (2)" and so on before the extension until the name is free: with
@@ -819,7 +817,7 @@ namespace ElraRex
                         ApplyExportContext(export);
                         string gcodeFileName = string.IsNullOrEmpty(origFileName) ? finalName : origFileName;
                         string gcodeFilePath = "";
-                        FixGCodeFilePathOnSaveas(fileName, gcodeFileName, ref gcodeFilePath);
+                        FixGCodeFilePathOnSaveAs(fileName, gcodeFileName, ref gcodeFilePath);
                         // When no export path is known, the folder the file was actually saved to
                         // is used.
                         string exportPath = GetCurrExportPath() ?? exportFolder;

@@ -86,7 +86,7 @@ namespace ElraRex
             Text = BaseTitle() + (string.IsNullOrWhiteSpace(value) ? "" : "  " + value.Trim());
         }
 
-        private void FixGCodeFilePathOnSaveas(string path, string oldFilePath, ref string newPath) {
+        private void FixGCodeFilePathOnSaveAs(string path, string oldFilePath, ref string newPath) {
             string newFileName, currFileName;
             newFileName = Path.GetFileNameWithoutExtension(path);
             currFileName = Path.GetFileNameWithoutExtension(oldFilePath);
@@ -249,7 +249,7 @@ namespace ElraRex
                                 byte[] dataAsBytes = System.Text.Encoding.UTF8.GetBytes(DLFiles[fileIndex].file);
                                 File.WriteAllBytes(fileName, dataAsBytes);
                                 if (currActiveExportType == ExportType.cncExport) {
-                                    FixGCodeFilePathOnSaveas(fileName, pieceDownloadPath, ref changedPath);
+                                    FixGCodeFilePathOnSaveAs(fileName, pieceDownloadPath, ref changedPath);
                                     var changedPathPostProcessArgument = Path.GetDirectoryName(System.Text.RegularExpressions.Regex.Match(postProcessArgument, "\"([^\"]+)\"").Groups[1].Value);
                                     FixPostProcessArgumentOnSaveAs(changedPathPostProcessArgument, changedPath, origFileName, changedFileName, ref changedPathPostProcessArgument);
                                     if (!String.IsNullOrEmpty(postProcessCLPath) && !String.IsNullOrEmpty(postProcessArgument)) {
@@ -286,7 +286,7 @@ namespace ElraRex
                             await Task.Delay(TimeSpan.FromSeconds(1.5));
                             MessageBox.Show(this, changedFileName + " saved in " + exportPath);
                             if (currActiveExportType == ExportType.cncExport && !DLFiles[fileIndex].useBaseName) {
-                                FixGCodeFilePathOnSaveas(fileName, pieceDownloadPath, ref changedPath);
+                                FixGCodeFilePathOnSaveAs(fileName, pieceDownloadPath, ref changedPath);
                                 var changedPathPostProcessArgument = postProcessArgument;
                                 FixPostProcessArgumentOnSaveAs(exportPath, changedPath, origFileName, changedFileName, ref changedPathPostProcessArgument);
                                 if (!String.IsNullOrEmpty(postProcessCLPath) && !String.IsNullOrEmpty(postProcessArgument)) {

@@ -73,7 +73,7 @@ namespace ElraRex
         clsAdapters moAdapters = new clsAdapters();
         public clsSaveLocations moSaveLocations = new clsSaveLocations();
         public fileHelper moFileHelper = new fileHelper();
-        private string cNCExportPath = "";
+        private string cncExportPath = "";
         private string winxIsoPath = "";
         private string postProcessCLPath = "";
         public string postProcessArgument = "";
